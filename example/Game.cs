@@ -174,10 +174,12 @@ namespace ConfigurableTrialPlugin.Example
 			return PickupDropletController.droplets;
 		}
 
+		public static IEnumerable<ItemIndex> RentalItems => ItemCatalog.allItems.Where(i => ItemCatalog.GetItemDef(i).tags.Contains(ItemTag.RandomlyAppliesBuff));
+
 		// That many options, going round the items marked rental
 		public static PickupPickerController.Option[] RentalOptions(int count)
 		{
-			var rentals = ItemCatalog.allItems.Where(i => ItemCatalog.GetItemDef(i).tags.Contains(ItemTag.RandomlyAppliesBuff)).ToList();
+			var rentals = RentalItems.ToList();
 			return Enumerable.Range(0, count).Select(i => Option(rentals[i % rentals.Count])).ToArray();
 		}
 

@@ -18,7 +18,7 @@ foreach (var option in ModSettingsManager.options)
 	};
 	Console.WriteLine($"option: {option.GetType().Name} [{option.entry.Section}] {option.entry.Key}{config}");
 }
-Console.WriteLine("rental items: " + string.Join(", ", ItemCatalog.allItems.Where(i => ItemCatalog.GetItemDef(i).tags.Contains(ItemTag.RandomlyAppliesBuff)).Select(ItemName)));
+Console.WriteLine("rental items: " + string.Join(", ", Game.RentalItems.Select(ItemName)));
 PrintSelection();
 PrintTime();
 
