@@ -139,8 +139,8 @@ namespace ConfigurableTrialPlugin
 			if (itemCount <= itemsDisplay) return itemsRowBase;
 			// Each 4 items beyond 20 add one column, up to 8. For example, 20 items gives 5
 			// columns, 25 gives 5 + ceil(5/4) = 7, and 29 or more gives 8.
-			int extraRows = Mathf.CeilToInt((itemCount - itemsDisplay) / (float)rowExpandThreshold);
-			return Mathf.Min(itemsRowBase + extraRows, expandLimit);
+			int extraColumns = Mathf.CeilToInt((itemCount - itemsDisplay) / (float)rowExpandThreshold);
+			return Mathf.Min(itemsRowBase + extraColumns, expandLimit);
 		}
 
 		// Returns true if all options are rental items
