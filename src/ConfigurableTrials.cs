@@ -515,15 +515,14 @@ namespace ConfigurableTrialPlugin
 					// yet" marker, so the first valid option always replaces it.
 					if (itemPickupDef != null && (maximumTier == ItemTier.NoTier || itemPickupDef.itemTier > maximumTier)) maximumTier = itemPickupDef.itemTier;
 				}
-				PickupIndex pickupIndex = PickupCatalog.FindPickupIndex(maximumTier);
-				var pickup = new UniquePickup(pickupIndex);
+				var pickup = new UniquePickup(PickupCatalog.FindPickupIndex(maximumTier));
 				pickup.ignoreArtifactBasedPickupReplacements = self.ignoreArtifactPickupReplacements;
 
 				PickupDropletController.CreatePickupDroplet(new GenericPickupController.CreatePickupInfo
 				{
 					pickup = pickup,
 					pickerOptions = options,
-					maxOptionCount = new int?(Mathf.Min(options.Length, self.maxOptions)),
+					maxOptionCount = Mathf.Min(options.Length, self.maxOptions),
 					rotation = Quaternion.identity,
 					position = spawn.position,
 					prefabOverride = self.pickupPrefab
