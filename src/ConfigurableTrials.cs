@@ -261,7 +261,7 @@ namespace ConfigurableTrialPlugin
 			orig(newItemDefs);
 		}
 
-		// Cache us an item tier def
+		// Whether the item's tier may be rented in trials
 		private static bool IsRentalTier(ItemDef def)
 		{
 			// Normalises null tags as a side effect. The caller's Contains check runs after this
